@@ -69,3 +69,40 @@ namespace WhaleLibrary.Usi
 		}
 	}
 }
+
+namespace WhaleLibrary.Usi
+{
+	/// <summary>
+	/// The setup steps of the USI protocol, in their order.
+	/// </summary>
+	public enum UsiEngineState
+	{
+		Initial,
+		Connected,
+		UsiOk,
+		ReadyOk,
+		InTheGame,
+	}
+
+	public enum UsiEngineType
+	{
+		Null,
+		Player,
+		Computer,
+	}
+
+	/// <summary>
+	/// The result of a game, as the engine sees it; gameover sends it in lower case.
+	/// </summary>
+	public enum GameResult
+	{
+		None,
+		Win,
+		Lose,
+		Draw,
+	}
+
+	public interface IUsiEngine : IDisposable
+	{
+	}
+}
