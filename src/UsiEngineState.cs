@@ -68,10 +68,7 @@ namespace WhaleLibrary.Usi
 		{
 		}
 	}
-}
 
-namespace WhaleLibrary.Usi
-{
 	/// <summary>
 	/// The setup steps of the USI protocol, in their order.
 	/// </summary>
