@@ -42,7 +42,7 @@ namespace Ragnarok.Shogi
 
 	public sealed class Move
 	{
-		private const string Letters = "KRBGSNLP";
+		internal const string Letters = "KRBGSNLP";
 
 		public int FromFile { get; set; }
 		public int FromRank { get; set; }
@@ -125,7 +125,6 @@ namespace Ragnarok.Shogi
 	/// </summary>
 	public sealed class Board
 	{
-		private const string Letters = "KRBGSNLP";
 		private const string InitialPlacement = "lnsgkgsnl/1r5b1/ppppppppp/9/9/9/PPPPPPPPP/1B5R1/LNSGKGSNL";
 
 		private sealed class Piece
@@ -158,7 +157,7 @@ namespace Ragnarok.Shogi
 				{
 					this.squares[file - 1, rank - 1] = new Piece
 					{
-						Type = (PieceType)(Letters.IndexOf(char.ToUpper(c)) + 1),
+						Type = (PieceType)(Move.Letters.IndexOf(char.ToUpper(c)) + 1),
 						BWType = char.IsUpper(c) ? BWType.Black : BWType.White,
 					};
 					file--;
@@ -326,7 +325,7 @@ namespace Ragnarok.Shogi
 					if (empty > 0)
 						sb.Append(empty);
 					empty = 0;
-					var c = Letters[(int)piece.Type - 1];
+					var c = Move.Letters[(int)piece.Type - 1];
 					sb.Append(piece.IsPromoted ? "+" : "").Append(piece.BWType == BWType.Black ? c : char.ToLower(c));
 				}
 
@@ -345,7 +344,7 @@ namespace Ragnarok.Shogi
 					if (count > 1)
 						hand.Append(count);
 					if (count > 0)
-						hand.Append(side == 0 ? Letters[type - 1] : char.ToLower(Letters[type - 1]));
+						hand.Append(side == 0 ? Move.Letters[type - 1] : char.ToLower(Move.Letters[type - 1]));
 				}
 			}
 
