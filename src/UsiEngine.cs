@@ -157,6 +157,8 @@ namespace WhaleLibrary.Usi
 
 				DisposeTimer(ref stateChangeTimer);
 				DisposeTimer(ref thinkTimer);
+				this.isStateChanging = false;
+				this.isThinking = false;
 
 				// Going back to Initial lets Connect be called again on the same instance.
 				State = UsiEngineState.Initial;
@@ -442,9 +444,6 @@ namespace WhaleLibrary.Usi
 			using (LazyLock())
 			{
 				if (!this.isStateChanging) return;
-
-				// If the target state was already reached, the timeout is ignored.
-				if (this.State == state) return;
 
 				DisposeTimer(ref this.stateChangeTimer);
 				this.isStateChanging = false;

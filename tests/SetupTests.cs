@@ -111,6 +111,27 @@ namespace WhaleLibrary.Tests
 		}
 
 		[Fact]
+		public void UnansweredStepsDoNotBlockTheEngine()
+		{
+			// The program answers isready only once, and never go.
+			var engine = UsiEngineHolder.Create(Engines.Data(Engines.Script("isready) [ -n \"$r\" ] || echo readyok; r=1;;"), 1), "once");
+			Assert.Equal(UsiEngineState.ReadyOk, Engines.Call<UsiEngineStateEventArgs>(e => engine.GoState(UsiEngineState.ReadyOk, e)).NewState);
+			Assert.IsType<TimeoutException>(Engines.Call<UsiEngineStateEventArgs>(e => engine.GoState(UsiEngineState.ReadyOk, e)).Exception);
+
+			// A search and a state change still pending at the disconnect.
+			Engines.Call<UsiEngineStateEventArgs>(e => engine.GoState(UsiEngineState.InTheGame, e));
+			engine.StartThinkInfinite(new Board());
+			engine.PrepareGame(delegate { });
+			engine.Disconnect();
+
+			engine.Connect();
+			Engines.Call<UsiEngineStateEventArgs>(e => engine.GoState(UsiEngineState.UsiOk, e));
+			Assert.Equal(UsiEngineState.InTheGame, Engines.Call<UsiEngineStateEventArgs>(engine.PrepareGame).NewState);
+			engine.StartThinkInfinite(new Board());
+			engine.Dispose();
+		}
+
+		[Fact]
 		public void ProgramThatExitsOrIgnoresQuitIsDisconnected()
 		{
 			using (var engine = Engines.Start(Engines.Script("isready) exit;;")))
