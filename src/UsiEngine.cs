@@ -79,7 +79,7 @@ namespace WhaleLibrary.Usi
 				{
 					// The timer is stopped before disposal so a callback already queued cannot
 					// restart it. The field is cleared so later calls become no-ops.
-					timer.Change(-1, -1);
+					timer.Change(Timeout.Infinite, Timeout.Infinite);
 					timer.Dispose();
 					timer = null;
 				}
@@ -370,8 +370,8 @@ namespace WhaleLibrary.Usi
 				this.isStateChanging = true;
 				this.stateChangeCallback = callback;
 
-				// This is a one-shot timer: a period of -1 ms means it never repeats.
-				this.stateChangeTimer = new Timer(_ => StateChangeTimerCallback(state), null, StateChangeTimeout, TimeSpan.FromMilliseconds(-1));
+				// This is a one-shot timer: an infinite period means it never repeats.
+				this.stateChangeTimer = new Timer(_ => StateChangeTimerCallback(state), null, StateChangeTimeout, Timeout.InfiniteTimeSpan);
 			}
 
 			// OnGoState runs outside the lock, so the subclass may call EndGoState synchronously
@@ -499,7 +499,7 @@ namespace WhaleLibrary.Usi
 				{
 					// The deadline uses only this side's total time plus byoyomi, plus
 					// ThinkTimeoutDelay.
-					this.thinkTimer = new Timer(_ => ThinkTimerCallback(), null, data.MyTotalTime + data.Byoyomi + ThinkTimeoutDelay, TimeSpan.FromMilliseconds(-1));
+					this.thinkTimer = new Timer(_ => ThinkTimerCallback(), null, data.MyTotalTime + data.Byoyomi + ThinkTimeoutDelay, Timeout.InfiniteTimeSpan);
 				}
 			}
 
