@@ -217,7 +217,7 @@ namespace WhaleLibrary.Usi
 		public string Name
 		{
 			// An empty or null custom name falls back to the name the engine reported.
-			get { var tmp = GetValue<string>(); return (!string.IsNullOrEmpty(tmp)) ? tmp : OriginalName; }
+			get { var name = GetValue<string>(); return (!string.IsNullOrEmpty(name)) ? name : OriginalName; }
 			set { SetValue(value); }
 		}
 
@@ -607,7 +607,7 @@ namespace WhaleLibrary.Usi
 			if (this.IsDisposed)
 				throw new ObjectDisposedException("UsiEngine");
 
-			bool flag = false;
+			bool wasThinking = false;
 			using (LazyLock())
 			{
 				if (this.isThinking)
@@ -615,11 +615,11 @@ namespace WhaleLibrary.Usi
 					// The callback is combined with any existing think callback. Both run when the
 					// search ends.
 					thinkCallback += callback;
-					flag = true;
+					wasThinking = true;
 				}
 			}
 
-			if (flag)
+			if (wasThinking)
 				OnMoveImmediate();
 			else
 				callback.SafeRaiseEvent(this, new UsiThinkEventArgs(true));
