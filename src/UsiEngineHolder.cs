@@ -39,7 +39,7 @@ namespace WhaleLibrary.Usi
 			engine.Connect();
 
 			Exception error = null;
-			var ev = new System.Threading.ManualResetEventSlim();
+			var ev = new ManualResetEventSlim();
 
 			// This blocks the calling thread until setup finishes or the data's timeout expires.
 			// On failure the engine is disposed before the error is rethrown.
@@ -202,10 +202,9 @@ namespace WhaleLibrary.Usi
 			// After 30 s a dialog is shown on the UI thread. The method still returns, with
 			// whatever engine is stored.
 			if (!this.waitEvent.Wait(TimeSpan.FromSeconds(30)))
-				Ragnarok.Forms.FormsUtil.UIProcess	(
-														() => Ragnarok.Forms.DialogUtil.ShowError("思考エンジンが初期化されずにデッドロックしています。")
-													,	false
-													);
+				Ragnarok.Forms.FormsUtil.UIProcess(
+					() => Ragnarok.Forms.DialogUtil.ShowError("思考エンジンが初期化されずにデッドロックしています。"),
+					false);
 
 			return (this.engine != null);
 		}
